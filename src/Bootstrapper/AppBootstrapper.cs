@@ -18,6 +18,8 @@ using Splat;
 using System;
 using System.Configuration;
 using System.Windows;
+using ILogger = Splat.ILogger;
+using LogLevel = NLog.LogLevel;
 
 
 namespace Sytaro.ConfigurationManager.Bootstrapper

@@ -495,7 +495,7 @@ namespace Sytaro.ConfigurationManager.Providers
             });
 
             ServiceExists = ServiceController.GetServices().Any(s => s.ServiceName == SYTARO_SERVICE_NAME);
-            var canUpdate = this.WhenAnyValue(x => x.ServiceExists, (x) => x);
+            var canUpdate = this.WhenAnyValue(x => x.ServiceExists, (bool x) => x);
             _updateServerStatus = ReactiveCommand.Create(() =>
             {
                 var sc = new ServiceController(SYTARO_SERVICE_NAME);

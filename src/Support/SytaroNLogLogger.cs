@@ -8,6 +8,7 @@ using System;
 using System.ComponentModel;
 using NLog;
 using Splat;
+using ILogger = Splat.ILogger;
 using LogLevel = Splat.LogLevel;
 
 namespace Sytaro.ConfigurationManager.Support

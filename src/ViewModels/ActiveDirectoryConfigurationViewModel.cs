@@ -109,6 +109,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
             this.WhenAnyValue(x => x._serviceControllerProvider.DisableBehave).Subscribe(disablebehavior => { DisableBehavior = disablebehavior; });
             this.WhenAnyValue(x => x._serviceControllerProvider.CredentialBehavior).Subscribe(credbehavior => { CredentialBehavior = credbehavior; });
             this.WhenAnyValue(x => x._serviceControllerProvider.UserQuery).Subscribe(userquery => { LoadUserQuery = userquery; });
+            this.WhenAnyValue(x => x._serviceControllerProvider.OpsQuery).Subscribe(opsquery => { LoadOpsQuery = opsquery; });
 
             //Operations
             _saveSettings = ReactiveCommand.Create(() => {

@@ -37,7 +37,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
 			var masterTabViewModel = new MasterTabViewModel(HostScreen);
 
-			HostScreen.Router.Navigate.Execute(masterTabViewModel);
+			HostScreen.Router.Navigate.Execute(masterTabViewModel).Subscribe();
 
 			// WhenAnyValue follows the provider's property through change notification, so the
 			// provider must raise PropertyChanged for the status to update here.

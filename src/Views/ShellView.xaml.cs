@@ -17,7 +17,6 @@ using System.Windows.Media.Animation;
 using ReactiveUI;
 
 using Sytaro.ConfigurationManager.ViewModels;
-using Sytaro.ConfigurationManager.ViewModels.Base;
 using System.ServiceProcess;
 using System.Reactive.Disposables;
 
