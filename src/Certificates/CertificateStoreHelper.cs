@@ -64,25 +64,21 @@ namespace Sytaro.Certificates
 
         internal static void Add(StoreName storeName, X509Certificate2 certificate)
         {
-            var store = new X509Store(storeName, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadWrite);
-            try
-            {
-                store.Add(certificate);
-            }
-            finally
-            {
-                store.Close();
-            }
+            Change(storeName, store => store.Add(certificate));
         }
 
         private static void Remove(StoreName storeName, X509Certificate2 certificate)
+        {
+            Change(storeName, store => store.Remove(certificate));
+        }
+
+        private static void Change(StoreName storeName, Action<X509Store> change)
         {
             var store = new X509Store(storeName, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite);
             try
             {
-                store.Remove(certificate);
+                change(store);
             }
             finally
             {
