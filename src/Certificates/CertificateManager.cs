@@ -58,8 +58,9 @@ namespace Sytaro.Certificates
                 request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
 
                 // The certificate must lie inside the root's validity.
-                var notBefore = new DateTimeOffset(root.NotBefore) > DateTimeOffset.UtcNow.AddDays(-1) ? new DateTimeOffset(root.NotBefore) : DateTimeOffset.UtcNow.AddDays(-1);
-                var notAfter = new DateTimeOffset(root.NotAfter) < DateTimeOffset.UtcNow.AddYears(5) ? new DateTimeOffset(root.NotAfter) : DateTimeOffset.UtcNow.AddYears(5);
+                var now = DateTimeOffset.UtcNow;
+                var notBefore = new DateTimeOffset(root.NotBefore) > now.AddDays(-1) ? new DateTimeOffset(root.NotBefore) : now.AddDays(-1);
+                var notAfter = new DateTimeOffset(root.NotAfter) < now.AddYears(5) ? new DateTimeOffset(root.NotAfter) : now.AddYears(5);
                 var serialNumber = new byte[16];
                 using (var random = RandomNumberGenerator.Create())
                 {
