@@ -56,6 +56,11 @@ namespace Sytaro.ConfigurationManager.Tests
             // Mono reads only the older PKCS#12 encryption.
             OpenSsl($"pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass: -inkey {name}.key -in {name}.crt -out {name}.pfx");
             var certificate = new X509Certificate2(name + ".pfx", "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+            if (!KeyStaysInStore(certificate))
+            {
+                return Create(subject, issuer, days);
+            }
+
             _files[certificate.Thumbprint] = name;
             return certificate;
         }
@@ -109,6 +114,28 @@ namespace Sytaro.ConfigurationManager.Tests
 
                     key.PersistKeyInCsp = add;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Whether LocalMachine\My hands the certificate back with its private key. Under Mono about
+        /// one key in twenty does not come back, always the same ones, so Create makes another then.
+        /// </summary>
+        private static bool KeyStaysInStore(X509Certificate2 certificate)
+        {
+            Change(StoreName.My, certificate, true);
+            try
+            {
+                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                {
+                    store.Open(OpenFlags.ReadOnly);
+                    var stored = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false);
+                    return stored.Count > 0 && stored[0].HasPrivateKey;
+                }
+            }
+            finally
+            {
+                Change(StoreName.My, certificate, false);
             }
         }
 
