@@ -119,7 +119,7 @@ namespace Sytaro.ConfigurationManager.Tests
 
         /// <summary>
         /// Whether LocalMachine\My hands the certificate back with its private key. Under Mono about
-        /// one key in twenty does not come back, always the same ones, so Create makes another then.
+        /// one key in twenty does not come back, the same keys every time, so Create makes another then.
         /// </summary>
         private static bool KeyStaysInStore(X509Certificate2 certificate)
         {
