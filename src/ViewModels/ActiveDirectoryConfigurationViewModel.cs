@@ -97,6 +97,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
         public ActiveDirectoryConfigurationViewModel(IScreen hostScreen, IServiceControllerProvider serviceControllerProvider = null)
         {
+            HostScreen = hostScreen;
             _serviceControllerProvider = serviceControllerProvider ?? Locator.Current.GetService<IServiceControllerProvider>();
 
             Title = "Active Directory Config";
@@ -151,8 +152,10 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
             _syncActiveDirectoryCommand = ReactiveCommand.CreateFromTask(async () => {
                 //have service sync Active directory
-                var sc = new ServiceController("SytaroService");
-                sc.ExecuteCommand(201);
+                using (var sc = new ServiceController("SytaroService"))
+                {
+                    sc.ExecuteCommand(201);
+                }
 
             });
             _syncActiveDirectoryCommand.Subscribe(_ =>

@@ -89,13 +89,12 @@ public class PasswordPolicyViewModel : TabReactiveObject, IRoutableViewModel, IA
         // Validate settings when relevant properties change
         this.WhenAnyValue(x => x.MinimumLength, x => x.MaximumLength, x => x.MinimumUniqueCharacters,
                 x => x.RequireLowercase, x => x.RequireUppercase, x => x.RequireDigit, x => x.RequireNonLetterOrDigit,
-                x => x.BannedCharacters, x => x.HashAlgorithm,
-                (minLength, maxLength, minUnique, reqLower, reqUpper, reqDigit, reqSpecial, bannedChars, hashAlg) => Unit.Default)
+                x => x.BannedCharacters, x => x.HashAlgorithm, x => x.EnableSessionExpiration, x => x.SessionExpirationMinutes,
+                (minLength, maxLength, minUnique, reqLower, reqUpper, reqDigit, reqSpecial, bannedChars, hashAlg, enableExpiry, expiryMinutes) => Unit.Default)
             .Subscribe(_ => ValidateSettings());
 
         // Test the password whenever it changes
         this.WhenAnyValue(x => x.TestPassword)
-            .Where(password => !string.IsNullOrEmpty(password))
             .Subscribe(_ => TestPasswordMethod());
 
         // Track changes to settings

@@ -181,6 +181,10 @@ namespace Sytaro.ConfigurationManager.Tests
             Assert.False(vm.HasValidationErrors);
             Assert.Empty(vm.ValidationErrors);
             Assert.True(vm.CanSave);
+
+            vm.SessionExpirationMinutes = 0;
+            Assert.Equal(new[] { "Session expiration minutes must be at least 1" }, vm.ValidationErrors);
+            Assert.False(vm.CanSave);
         }
     }
 }
