@@ -1,8 +1,8 @@
 /*
  * Stand-in for ReactiveUI.WPF, which no registry here serves, so that the program builds off
  * Windows (see README). RoutedViewHost shows the view that ReactiveUI's view locator finds for the
- * router's current view model, ViewModelViewHost the one for its ViewModel; PlatformOperations and
- * BooleanToVisibilityHint are the members the program names. Windows builds use the real package.
+ * router's current view model, ViewModelViewHost the one for its ViewModel; PlatformOperations is
+ * the other member the program names. Windows builds use the real package.
  */
 using System;
 using System.Reactive.Linq;
@@ -14,12 +14,6 @@ using System.Windows.Markup;
 
 namespace ReactiveUI
 {
-    public enum BooleanToVisibilityHint
-    {
-        None,
-        Inverse
-    }
-
     public class PlatformOperations
     {
     }

@@ -185,7 +185,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 (host, sslPort) =>
                 {
                     Uri uri = null;
-                    Uri.TryCreate($"https://{host}:{sslPort}", UriKind.RelativeOrAbsolute, out uri);
+                    Uri.TryCreate($"https://{host}:{sslPort}", UriKind.Absolute, out uri);
                     return uri;
                 }), TimeSpan.FromSeconds(0.5), RxApp.MainThreadScheduler)
                 .ToProperty(this, x => x.SecureAddress, deferSubscription: false);
@@ -194,7 +194,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 .Throttle(this.WhenAnyValue(x => x.Host, x => x.Port,
                 (host, port) => {
                     Uri uri = null;
-                    Uri.TryCreate($"http://{host}:{port}", UriKind.RelativeOrAbsolute, out uri);
+                    Uri.TryCreate($"http://{host}:{port}", UriKind.Absolute, out uri);
                     return uri;
                 }), TimeSpan.FromSeconds(0.5), RxApp.MainThreadScheduler)
                 .ToProperty(this, x => x.Address, deferSubscription: false);

@@ -55,7 +55,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
                         {
                             var cert = CertificateStoreHelper.LoadCertificateByThumbprint(binding.CertificateHash);
                             Uri uri = null;
-                            bool success = Uri.TryCreate(string.Format("https://{0}", binding.HostnamePort), UriKind.RelativeOrAbsolute, out uri);
+                            bool success = Uri.TryCreate(string.Format("https://{0}", binding.HostnamePort), UriKind.Absolute, out uri);
                
                             if (! success)
                             {
@@ -89,6 +89,9 @@ namespace Sytaro.ConfigurationManager.ViewModels
                     CertificateBindings.Add(binding);
                 }
             });
+
+            // A failed load is logged here and leaves the list as it was.
+            GetCertificateBindingsCommand.ThrownExceptions.Subscribe(ex => this.Log().Error(string.Format("Error loading certificate bindings - {0}", ex.Message)));
          
             // A null binding or missing address only logs an error, and the reload below runs
             // either way.
@@ -106,6 +109,8 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 await GetCertificateBindingsCommand.Execute();
 
             });
+
+            _removeCertificateBindingCommand.ThrownExceptions.Subscribe(ex => this.Log().Error(string.Format("Error removing certificate binding - {0}", ex.Message)));
            
         }
         

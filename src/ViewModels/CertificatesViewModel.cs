@@ -26,6 +26,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
     {
         public CertificatesViewModel(IScreen hostScreen, IServiceControllerProvider serviceControllerProvider = null)
         {
+            HostScreen = hostScreen;
             _serviceControllerProvider = serviceControllerProvider ?? Locator.Current.GetService<IServiceControllerProvider>();
 
             Title = "Self-Signed Certificates";
@@ -78,7 +79,14 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 this.Log().ErrorException("Error deleting certificate", ex);
             });
 
-            _exportSytaroRootCertificateCommand = ReactiveCommand.CreateFromTask(async () => { await Task.Run(() => ExportSytaroRootCertificate()); });
+            // The save dialog needs the calling (UI) thread, so the export runs on it.
+            _exportSytaroRootCertificateCommand = ReactiveCommand.Create(ExportSytaroRootCertificate);
+
+            ExportSytaroRootCertificateCommand.ThrownExceptions.Subscribe(ex =>
+            {
+                MessageBox.Show(ex.Message, "Error exporting root certificate");
+                this.Log().ErrorException("Error exporting root certificate", ex);
+            });
 
             var sytaroRootCertificateHost = this.WhenAnyValue(vm => vm.SytaroRootCertificate, vm => vm.Host,
                 (signingCert, host) => signingCert != null && !string.IsNullOrWhiteSpace(host));
@@ -107,8 +115,20 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 }
             });
 
+            GetServerCertificatesCommand.ThrownExceptions.Subscribe(ex =>
+            {
+                MessageBox.Show(ex.Message, "Error getting server certificates");
+                this.Log().ErrorException("Error getting server certificates", ex);
+            });
+
             _deleteServerCertificateCommand =
                 ReactiveCommand.CreateFromTask(async (X509Certificate2 cert) => await DeleteCertificate(cert));
+
+            DeleteServerCertificateCommand.ThrownExceptions.Subscribe(ex =>
+            {
+                MessageBox.Show(ex.Message, "Error deleting certificate");
+                this.Log().ErrorException("Error deleting certificate", ex);
+            });
 
         }
 

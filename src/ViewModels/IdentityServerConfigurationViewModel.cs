@@ -149,7 +149,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
         // It exists for unit testing.
         public IdentityServerConfigurationViewModel(IScreen hostScreen, IServiceControllerProvider serviceControllerProvider = null)
         {
-
+            HostScreen = hostScreen;
             _serviceControllerProvider = serviceControllerProvider ?? Splat.Locator.Current.GetService<IServiceControllerProvider>();
             Title = "Identity Server Config";
 
@@ -162,7 +162,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
             _secureAddress = this.WhenAnyValue(x => x.IdentityAuthorityUrl, (url) =>
             {
                 Uri uriResult;
-                Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out uriResult);
+                Uri.TryCreate(url, UriKind.Absolute, out uriResult);
                 return uriResult;
             })
             .Throttle(TimeSpan.FromSeconds(0.5), RxApp.MainThreadScheduler)

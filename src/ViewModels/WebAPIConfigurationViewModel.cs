@@ -228,7 +228,11 @@ namespace Sytaro.ConfigurationManager.ViewModels
             //***** Set or Enable/Disable Web API
             _setConfigWebAPIEnabled = ReactiveCommand.Create(() =>
             {
-                ServiceControllerProvider.SetConfigurationValueAppSettingsSection(_serviceControllerProvider.ConfigurationFilePath, "appSettings", "WebAPIEnabled", WebAPIEnabled.ToString());
+                // The writer reports its own failure; the switch then shows the saved value again.
+                if (!ServiceControllerProvider.SetConfigurationValueAppSettingsSection(_serviceControllerProvider.ConfigurationFilePath, "appSettings", "WebAPIEnabled", WebAPIEnabled.ToString()))
+                {
+                    WebAPIEnabledCheck.Execute().Subscribe();
+                }
             });
 
             _setConfigWebAPIEnabled.ThrownExceptions.Subscribe(ex =>
@@ -260,7 +264,8 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
             _loadConfig.ThrownExceptions.Subscribe(ex =>
             {
-                Console.WriteLine("Error in LoadConfig!");
+                MessageBox.Show(ex.Message, "Error loading Web API clients");
+                this.Log().ErrorException("Error loading Web API clients", ex);
             });
 
             _loadConfig.Subscribe();
@@ -408,7 +413,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
         private static Uri StringToURIConverter(string input)
         {
             Uri result = null;
-            Uri.TryCreate(input, UriKind.RelativeOrAbsolute, out result);
+            Uri.TryCreate(input, UriKind.Absolute, out result);
             return result;
         }
 

@@ -60,10 +60,6 @@ namespace Sytaro.ConfigurationManager.Views {
                     .DisposeWith ( disposables );
                 this.OneWayBind ( ViewModel, vm => vm.FoundCertificateBinding, v => v.pnlCertificate.Visibility )
                     .DisposeWith ( disposables );
-                this.OneWayBind ( ViewModel, vm => vm.FoundCertificateBinding, v => v.pnlCertificateAdd.Visibility, x => x == true ? Visibility.Collapsed : Visibility.Visible )
-                    .DisposeWith ( disposables );
-                this.OneWayBind ( ViewModel, vm => vm.FoundCertificateBinding, v => v.pnlCertificateAdd.Visibility, BooleanToVisibilityHint.Inverse )
-                    .DisposeWith ( disposables );
                 this.OneWayBind ( ViewModel, vm => vm.CanAddCertificateBinding, v => v.pnlCertificateAdd.Visibility )
                     .DisposeWith ( disposables );
                 this.Bind ( ViewModel, vm => vm.SelectedCertificate, v => v.cbCertificates.SelectedItem )

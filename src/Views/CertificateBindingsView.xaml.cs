@@ -19,9 +19,10 @@ namespace Sytaro.ConfigurationManager.Views
     {
       InitializeComponent();
 
-      // Execute returns an observable that does nothing until it is subscribed, so the empty
-      // Subscribe is what runs the load. SelectMany runs it again each time the command property
-      // yields a command.
+      // Execute returns an observable that does nothing until it is subscribed, so the Subscribe
+      // is what runs the load. SelectMany runs it again each time the command property yields a
+      // command. A failed load is reported through the command's ThrownExceptions, so the error
+      // handler here has nothing left to do.
       this.WhenActivated(disposables =>
       {
         // To handle the view model
@@ -32,7 +33,7 @@ namespace Sytaro.ConfigurationManager.Views
         // To get the model from the view model
         this.WhenAnyValue(x => x.ViewModel.GetCertificateBindingsCommand)
           .SelectMany(x => x.Execute())
-          .Subscribe()
+          .Subscribe(_ => { }, ex => { })
           .DisposeWith(disposables);
       });
     }

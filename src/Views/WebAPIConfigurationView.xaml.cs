@@ -87,7 +87,7 @@ namespace Sytaro.ConfigurationManager.Views
             }
             catch (Exception ex)
             {
-                var aa = ex;
+                MessageBox.Show(ex.Message, "Error opening file explorer");
             }
         }
 
@@ -116,7 +116,7 @@ namespace Sytaro.ConfigurationManager.Views
             }
             catch (Exception ex)
             {
-                var aa = ex;
+                MessageBox.Show(ex.Message, "Error opening documentation link");
             }
         }
 

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive;
 using System.Reactive.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using ReactiveUI;
 using Sytaro.Certificates;
 using Sytaro.ConfigurationManager.ViewModels;
 using Xunit;
@@ -93,6 +96,28 @@ namespace Sytaro.ConfigurationManager.Tests
 
                 await viewModel.RemoveCertificateBindingCommand.Execute(viewModel.CertificateBindings[0]);
                 Assert.Equal(IPAddress, Assert.Single(viewModel.CertificateBindings).Address?.ToString());
+            }
+        }
+
+        [Fact]
+        public async Task CertificateBindingsTab_FailedLoad_IsHandledByTheViewModel()
+        {
+            var unhandled = new List<Exception>();
+            var defaultHandler = RxApp.DefaultExceptionHandler;
+            var path = Environment.GetEnvironmentVariable("PATH");
+            RxApp.DefaultExceptionHandler = Observer.Create<Exception>(unhandled.Add);
+            Environment.SetEnvironmentVariable("PATH", Path.GetTempPath());
+            try
+            {
+                // netsh cannot be started, so the load throws.
+                var viewModel = new CertificateBindingsViewModel(null);
+                await Assert.ThrowsAnyAsync<Exception>(async () => await viewModel.GetCertificateBindingsCommand.Execute());
+                Assert.Empty(unhandled);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                RxApp.DefaultExceptionHandler = defaultHandler;
             }
         }
     }
