@@ -274,15 +274,22 @@ namespace Sytaro.ConfigurationManager.Providers
             canRefresh.Where(paths => !string.IsNullOrEmpty(paths.Item1) && string.IsNullOrEmpty(paths.Item2))
                 .Subscribe(paths =>
                 {
-                    ConfigurationFilePath = $"{paths.Item1}{SERVEREXENAME}.config";
-                    CurrentConfiguration = System.Configuration.ConfigurationManager.OpenExeConfiguration(paths.Item1 + SERVEREXENAME);
-                    var acfg = GetConfigurationValuesAppSettingsSection(ConfigurationFilePath, "ActiveDirectory");
-                    if (acfg != null)
+                    try
                     {
-                        ActiveDirectoryConfiguration = GetConfigurationValuesAppSettingsSection(ConfigurationFilePath, "ActiveDirectory").Settings;
-                    }
+                        ConfigurationFilePath = $"{paths.Item1}{SERVEREXENAME}.config";
+                        CurrentConfiguration = System.Configuration.ConfigurationManager.OpenExeConfiguration(paths.Item1 + SERVEREXENAME);
+                        var acfg = GetConfigurationValuesAppSettingsSection(ConfigurationFilePath, "ActiveDirectory");
+                        if (acfg != null)
+                        {
+                            ActiveDirectoryConfiguration = GetConfigurationValuesAppSettingsSection(ConfigurationFilePath, "ActiveDirectory").Settings;
+                        }
 
-                    SytaroConfiguration = (NameValueCollection)GetConfigurationValues(ConfigurationFilePath, "Sytaro");
+                        SytaroConfiguration = (NameValueCollection)GetConfigurationValues(ConfigurationFilePath, "Sytaro");
+                    }
+                    catch (Exception ex)
+                    {
+                        this.Log().Error($"Unable to load the service's config. Please check the path. \n Details: {ex.Message}");
+                    }
                 });
 
             canRefresh.Where(paths => !string.IsNullOrEmpty(paths.Item2))
@@ -463,6 +470,11 @@ namespace Sytaro.ConfigurationManager.Providers
                         Username = username.Value;
                     }
 
+                    if (password != null)
+                    {
+                        Password = password.Value;
+                    }
+
                     if (timeToSync != null)
                     {
                         int time = 0;
@@ -472,12 +484,16 @@ namespace Sytaro.ConfigurationManager.Providers
 
                     if (disableBehavior != null)
                     {
-                        DisableBehave = (ActiveDirectoryDisableBehavior)Enum.Parse(typeof(ActiveDirectoryDisableBehavior), disableBehavior.Value);
+                        ActiveDirectoryDisableBehavior behavior;
+                        Enum.TryParse(disableBehavior.Value, true, out behavior);
+                        DisableBehave = behavior;
                     }
 
                     if (credBehavior != null)
                     {
-                        CredentialBehavior = (ActiveDirectoryCredentialBehavior)Enum.Parse(typeof(ActiveDirectoryCredentialBehavior), credBehavior.Value);
+                        ActiveDirectoryCredentialBehavior behavior;
+                        Enum.TryParse(credBehavior.Value, true, out behavior);
+                        CredentialBehavior = behavior;
                     }
 
                     if (userQuery != null)
@@ -498,8 +514,10 @@ namespace Sytaro.ConfigurationManager.Providers
             var canUpdate = this.WhenAnyValue(x => x.ServiceExists, (bool x) => x);
             _updateServerStatus = ReactiveCommand.Create(() =>
             {
-                var sc = new ServiceController(SYTARO_SERVICE_NAME);
-                return sc.Status;
+                using (var sc = new ServiceController(SYTARO_SERVICE_NAME))
+                {
+                    return sc.Status;
+                }
             }, canUpdate);
 
             UpdateServerStatus.Subscribe((ServiceControllerStatus status) =>
@@ -514,7 +532,7 @@ namespace Sytaro.ConfigurationManager.Providers
                 });
 
 
-            var canChangeHostName = this.WhenAnyValue(x => x.ConfiguredHostName, (x) => x != string.Empty);
+            var canChangeHostName = this.WhenAnyValue(x => x.ConfiguredHostName, (x) => !string.IsNullOrEmpty(x));
             _changeHostName = ReactiveCommand.Create(() =>
             {
                 return SetHostName(ConfiguredHostName);
@@ -749,13 +767,15 @@ namespace Sytaro.ConfigurationManager.Providers
             {
                 try
                 {
-                    System.Management.ManagementClass wmi = new System.Management.ManagementClass("Win32_Service");
-                    var instances =  wmi.GetInstances();
-                    foreach (var current in instances)
+                    using (System.Management.ManagementClass wmi = new System.Management.ManagementClass("Win32_Service"))
+                    using (var instances = wmi.GetInstances())
                     {
-                        if (current.GetPropertyValue("Name").ToString() == SYTARO_SERVICE_NAME)
+                        foreach (var current in instances)
                         {
-                            return current.GetPropertyValue("PathName").ToString().Trim('"').Replace(SERVEREXENAME, "");
+                            if (current.GetPropertyValue("Name").ToString() == SYTARO_SERVICE_NAME)
+                            {
+                                return current.GetPropertyValue("PathName").ToString().Trim('"').Replace(SERVEREXENAME, "");
+                            }
                         }
                     }
                 }

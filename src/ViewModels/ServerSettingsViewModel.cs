@@ -47,11 +47,12 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
 		public ServerSettingsViewModel(IScreen hostScreen, IServiceControllerProvider serviceControllerProvider = null)
 		{
+			HostScreen = hostScreen;
 			_serviceControllerProvider = serviceControllerProvider ?? Splat.Locator.Current.GetService<IServiceControllerProvider>();
 			this.Title = "Server Settings";
 
 			var canSaveLogPaths = this.WhenAnyValue(p => p.LogFilePath, l => l.LogFileLimit, lvl => lvl.SelectedLogLevel, (p, l, lvl) => (p != _serviceControllerProvider.ConfiguredLogFilePath || l != _serviceControllerProvider.ConfiguredLogFileLimit || lvl != _serviceControllerProvider.ConfiguredLogLevel) ? true : false);
-			var canChangeHostName = this.WhenAnyValue(x => x.HostName, x => x != string.Empty);
+			var canChangeHostName = this.WhenAnyValue(x => x.HostName, x => !string.IsNullOrEmpty(x));
 
 			_changeHostNameCommand = ReactiveCommand.Create(() =>
 			{
@@ -75,13 +76,13 @@ namespace Sytaro.ConfigurationManager.ViewModels
 			{
 				//get existing log path portion and file name.
 				var configuredFilePath = _serviceControllerProvider.ConfiguredLogFilePath;
-				var filename = configuredFilePath.Split('\\').Last();
+				var filename = configuredFilePath?.Split('\\').Last();
 				// Create new FolderBrowserDialog   
 				using (System.Windows.Forms.FolderBrowserDialog myDialog  = new System.Windows.Forms.FolderBrowserDialog())
 				{
 					if (!string.IsNullOrEmpty(configuredFilePath))
 					{
-						myDialog.SelectedPath = configuredFilePath;
+						myDialog.SelectedPath = System.IO.Path.GetDirectoryName(configuredFilePath);
 					}
 					if (myDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 					{

@@ -91,6 +91,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
         public ServerStatusViewModel(IScreen hostScreen, IServiceControllerProvider serviceControllerProvider = null)
         {
+            HostScreen = hostScreen;
             _serviceControllerProvider = serviceControllerProvider ?? Locator.Current.GetService<IServiceControllerProvider>();
 
             Title = "Server Status";
@@ -121,12 +122,16 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 if (ServiceController.GetServices().Any(s => s.ServiceName == SYTARO_SERVICE_NAME))
 
                 {
-                    ServiceController sc = new ServiceController(SYTARO_SERVICE_NAME);
-                    if (sc.Status == ServiceControllerStatus.Stopped ||
-                        sc.Status == ServiceControllerStatus.Paused)
-                        sc.Start();
+                    using (ServiceController sc = new ServiceController(SYTARO_SERVICE_NAME))
+                    {
+                        if (sc.Status == ServiceControllerStatus.Stopped ||
+                            sc.Status == ServiceControllerStatus.Paused)
+                            sc.Start();
+                    }
                 }
             }, canStartService);
+
+            _startServiceCommand.ThrownExceptions.Subscribe(ex => { MessageBox.Show(ex.Message, "Error Starting Service", MessageBoxButton.OK); });
 
             var canStopService = this.WhenAnyValue(x => x.CurrentServiceControllerStatus, x => x == ServiceControllerStatus.Running);
 
@@ -134,11 +139,15 @@ namespace Sytaro.ConfigurationManager.ViewModels
             {
                 if (ServiceController.GetServices().Any(s => s.ServiceName == SYTARO_SERVICE_NAME))
                 {
-                    ServiceController sc = new ServiceController(SYTARO_SERVICE_NAME);
-                    if (sc.Status == ServiceControllerStatus.Running)
-                        sc.Stop();
+                    using (ServiceController sc = new ServiceController(SYTARO_SERVICE_NAME))
+                    {
+                        if (sc.Status == ServiceControllerStatus.Running)
+                            sc.Stop();
+                    }
                 }
             }, canStopService);
+
+            _stopServiceCommand.ThrownExceptions.Subscribe(ex => { MessageBox.Show(ex.Message, "Error Stopping Service", MessageBoxButton.OK); });
 
             _exportClientConfigurationCommand = ReactiveCommand.Create(() =>
             {
@@ -150,8 +159,10 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
             _backupDatabaseCommand = ReactiveCommand.CreateFromTask(async () =>
             {
-                ServiceController sc = new ServiceController(SYTARO_SERVICE_NAME);
-                sc.ExecuteCommand(200);
+                using (ServiceController sc = new ServiceController(SYTARO_SERVICE_NAME))
+                {
+                    sc.ExecuteCommand(200);
+                }
             });
 
             _backupDatabaseCommand.Subscribe(_ =>
@@ -354,7 +365,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
         private void LoadServerConfiguration(bool includeRootCert)
         {
             System.Configuration.Configuration configuration = System.Configuration.ConfigurationManager.OpenExeConfiguration(ServicePath + SERVEREXENAME);
-            if (configuration == null)
+            if (configuration == null || !configuration.HasFile)
             {
                 throw new Exception(
                 $"Server configuration file cannot be found at {ServicePath + SERVEREXENAME}. Please ensure QuaviVia is properly installed");

@@ -143,6 +143,12 @@ namespace Sytaro.ConfigurationManager.Views
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
+            base.OnClosing(e);
+            if (e.Cancel)
+            {
+                return;
+            }
+
             // Disposing removes the icon from the notification area when the window closes.
             // Clearing the property drops this window's reference to it.
             this.StatusIcon.Dispose();
