@@ -33,7 +33,7 @@ namespace Sytaro.ConfigurationManager.Support
 		/// <param name="logLevel">The log level.</param>
 		public void Write(string message, LogLevel logLevel)
 		{
-			logger.Log(NLogLogLevelToSplatLogLevel(logLevel), message);
+			logger.Log(SplatLogLevelToNLogLogLevel(logLevel), message);
 		}
 
 		/// <summary>
@@ -41,7 +41,7 @@ namespace Sytaro.ConfigurationManager.Support
 		/// </summary>
 		/// <returns>The log level.</returns>
 		/// <param name="logLevel">Splat log level.</param>
-		static NLog.LogLevel NLogLogLevelToSplatLogLevel(LogLevel logLevel)
+		static NLog.LogLevel SplatLogLevelToNLogLogLevel(LogLevel logLevel)
 		{
 			// Any Splat level outside these five cases throws NotImplementedException, and the
 			// throw surfaces from whichever Write call passed it.
@@ -64,18 +64,18 @@ namespace Sytaro.ConfigurationManager.Support
 
 		public void Write(Exception exception, [Localizable(false)] string message, LogLevel logLevel)
 		{
-			logger.Log(NLogLogLevelToSplatLogLevel(logLevel), exception, message);
+			logger.Log(SplatLogLevelToNLogLogLevel(logLevel), exception, message);
 		}
 
 		public void Write([Localizable(false)] string message, [Localizable(false)] Type type, LogLevel logLevel)
 		{
-			logger.Log(NLogLogLevelToSplatLogLevel(logLevel), message);
+			logger.Log(SplatLogLevelToNLogLogLevel(logLevel), message);
 		}
 
 		public void Write(Exception exception, [Localizable(false)] string message, [Localizable(false)] Type type,
 			LogLevel logLevel)
 		{
-			logger.Log(NLogLogLevelToSplatLogLevel(logLevel), exception, message);
+			logger.Log(SplatLogLevelToNLogLogLevel(logLevel), exception, message);
 		}
 	}
 }
