@@ -74,16 +74,12 @@ namespace Sytaro.ConfigurationManager.Views
         {
             try
             {
-                string rootFolder = "C:\\ProgramData\\Sytaro\\QuaviViaServer\\Config\\WebAPIClients.json";
+                string clientsFilePath = "C:\\ProgramData\\Sytaro\\QuaviViaServer\\Config\\WebAPIClients.json";
                 string fileManager = "explorer.exe";
 
-                string aaaa = "";
-                var dir = new System.IO.DirectoryInfo(rootFolder);
+                string arguments = string.Format("/e, /select, \"{0}", clientsFilePath);
 
-                aaaa = string.Format("/e, /select, \"{0}", rootFolder);
-
-
-                Process.Start(fileManager, aaaa);
+                Process.Start(fileManager, arguments);
             }
             catch (Exception ex)
             {
