@@ -281,7 +281,7 @@ namespace Sytaro.ConfigurationManager.Providers
                         var acfg = GetConfigurationValuesAppSettingsSection(ConfigurationFilePath, "ActiveDirectory");
                         if (acfg != null)
                         {
-                            ActiveDirectoryConfiguration = GetConfigurationValuesAppSettingsSection(ConfigurationFilePath, "ActiveDirectory").Settings;
+                            ActiveDirectoryConfiguration = acfg.Settings;
                         }
 
                         SytaroConfiguration = (NameValueCollection)GetConfigurationValues(ConfigurationFilePath, "Sytaro");
@@ -304,7 +304,7 @@ namespace Sytaro.ConfigurationManager.Providers
                         var acfg = GetConfigurationValuesAppSettingsSection(ConfigurationFilePath, "ActiveDirectory");
                         if (acfg != null)
                         {
-                            ActiveDirectoryConfiguration = GetConfigurationValuesAppSettingsSection(ConfigurationFilePath, "ActiveDirectory").Settings;
+                            ActiveDirectoryConfiguration = acfg.Settings;
                         }
                     }
                     catch (Exception ex)
@@ -338,7 +338,7 @@ namespace Sytaro.ConfigurationManager.Providers
                     var apiPort = 0;
                     var webApiPortConfig = config.AppSettings.Settings["WebAPIPort"];
                     var apiPortOk = false;
-                    if (webApiPortConfig != null) apiPortOk = int.TryParse(config.AppSettings.Settings["WebAPIPort"].Value, out apiPort);
+                    if (webApiPortConfig != null) apiPortOk = int.TryParse(webApiPortConfig.Value, out apiPort);
                     else apiPortOk = false;
 
                     if (!apiPortOk || apiPort == 0)

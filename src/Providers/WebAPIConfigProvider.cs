@@ -24,9 +24,7 @@ namespace Sytaro.ConfigurationManager.Providers
         {
             // The path is read once here, so an instance keeps the folder it saw when it was
             // built, and every call shares it.
-            string filePath = FileStorageHelper.QuaviViaServerConfigPath;
-            string jsonFilePath = Path.Combine(filePath, "WebAPIClients.json");
-            _jsonFilePath = jsonFilePath;
+            _jsonFilePath = Path.Combine(FileStorageHelper.QuaviViaServerConfigPath, "WebAPIClients.json");
         }
 
         /// <summary>

@@ -215,7 +215,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 .Subscribe(result => this.CertificateBinding = result);
 
             this.GetCertificateBindingCommand.ThrownExceptions
-                .Subscribe(ex => { var excp = ex; });
+                .Subscribe(ex => { });
 
             // AddCertificateBinding Command
             IObservable<bool> canAddCertificateBinding = this.WhenAnyValue(x => x.SelectedCertificate,
@@ -336,7 +336,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
         private void RemoveCertificateBinding()
         {
-            var removedBindingResponse = Certificates.NetworkConfiguration
+            Certificates.NetworkConfiguration
                 .DeleteCertificateBinding(this.CertificateBinding.Address);
         }
 
@@ -404,7 +404,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
         {
             await Task.Run(() =>
             {
-                var res = Certificates.NetworkConfiguration
+                Certificates.NetworkConfiguration
                                 .AddUrlReservation(url, "Everyone");
             });
         }
@@ -423,7 +423,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
         {
             await Task.Run(() =>
             {
-                var res = Certificates.NetworkConfiguration
+                Certificates.NetworkConfiguration
                                 .DeleteUrlReservation(url);
             });
         }

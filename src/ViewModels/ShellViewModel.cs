@@ -44,8 +44,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 			_currentServiceControllerStatus = this.WhenAnyValue(x => x._serviceControllerProvider.CurrentServiceControllerStatus)
 				.ToProperty(this, x => x.CurrentServiceControllerStatus);
 
-			var updateServerStatus =
-				Observable
+			Observable
 				.Timer(TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(3))
 				.Select(x => Unit.Default)
 				.InvokeCommand(_serviceControllerProvider, x => x.UpdateServerStatus);

@@ -258,8 +258,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
             _loadConfig = ReactiveCommand.Create(() =>
             {
-                var clients = _webAPIConfigProvider.GetWebAPIClientListConfig();
-                ClientList = clients;
+                ClientList = _webAPIConfigProvider.GetWebAPIClientListConfig();
             });
 
             _loadConfig.ThrownExceptions.Subscribe(ex =>
@@ -285,8 +284,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
             _getCertificateBindingCommand = ReactiveCommand.CreateFromTask(async () =>
             {
-                var binding = await GetCertificateBindingAsync();
-                CertificateBinding = binding;
+                CertificateBinding = await GetCertificateBindingAsync();
             });
 
             _getCertificateBindingCommand.Subscribe();
