@@ -51,7 +51,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 			_serviceControllerProvider = serviceControllerProvider ?? Splat.Locator.Current.GetService<IServiceControllerProvider>();
 			this.Title = "Server Settings";
 
-			var canSaveLogPaths = this.WhenAnyValue(p => p.LogFilePath, l => l.LogFileLimit, lvl => lvl.SelectedLogLevel, (p, l, lvl) => (p != _serviceControllerProvider.ConfiguredLogFilePath || l != _serviceControllerProvider.ConfiguredLogFileLimit || lvl != _serviceControllerProvider.ConfiguredLogLevel) ? true : false);
+			var canSaveLogPaths = this.WhenAnyValue(p => p.LogFilePath, l => l.LogFileLimit, lvl => lvl.SelectedLogLevel, (p, l, lvl) => p != _serviceControllerProvider.ConfiguredLogFilePath || l != _serviceControllerProvider.ConfiguredLogFileLimit || lvl != _serviceControllerProvider.ConfiguredLogLevel);
 			var canChangeHostName = this.WhenAnyValue(x => x.HostName, x => !string.IsNullOrEmpty(x));
 
 			_changeHostNameCommand = ReactiveCommand.Create(() =>

@@ -171,7 +171,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 Process.Start(FileStorageHelper.QuaviViaServerBackupPath);
             });
 
-            (_backupDatabaseCommand.ThrownExceptions).Subscribe(ex => { MessageBox.Show(ex.Message, "Error Creating Backup", MessageBoxButton.OK); });
+            _backupDatabaseCommand.ThrownExceptions.Subscribe(ex => { MessageBox.Show(ex.Message, "Error Creating Backup", MessageBoxButton.OK); });
 
             _backupConfigCommand = ReactiveCommand.CreateFromTask<string>(async () =>
             {
@@ -257,7 +257,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
                     string folderPath = GetFolderPath();
                     if (!string.IsNullOrWhiteSpace(folderPath))
                     {
-                        string zipFileName = $"{"QuaviViaServerLogs"}_{DateTime.Now:yyyyMMddHHmmss}.zip";
+                        string zipFileName = $"QuaviViaServerLogs_{DateTime.Now:yyyyMMddHHmmss}.zip";
                         string zipFilePath = $"{folderPath}\\{zipFileName}";
                         SafelyCreateZipFromDirectory(Path.GetDirectoryName(LogFilePath), zipFilePath);
                     }
@@ -333,7 +333,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 {
                     if (service.GetPropertyValue("Name").ToString() == SYTARO_SERVICE_NAME)
                     {
-                        return service.GetPropertyValue("PathName").ToString().Trim(Char.Parse("\"")).Replace(SERVEREXENAME, "");
+                        return service.GetPropertyValue("PathName").ToString().Trim('"').Replace(SERVEREXENAME, "");
                     }
                 }
                 return string.Empty;

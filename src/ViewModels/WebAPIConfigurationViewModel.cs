@@ -403,7 +403,6 @@ namespace Sytaro.ConfigurationManager.ViewModels
                 .ToProperty(this, x => x.ShowClientDetails);
 
             _showClientInfo = this.WhenAnyValue(x => x.WebAPIEnabled)
-            .Select(x => x)
             .ToProperty(this, x => x.ShowClientInfo);
         }
 
