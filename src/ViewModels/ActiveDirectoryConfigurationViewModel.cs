@@ -152,7 +152,7 @@ namespace Sytaro.ConfigurationManager.ViewModels
 
             _syncActiveDirectoryCommand = ReactiveCommand.CreateFromTask(async () => {
                 //have service sync Active directory
-                using (var sc = new ServiceController("SytaroService"))
+                using (var sc = new ServiceController(ServiceControllerProvider.SYTARO_SERVICE_NAME))
                 {
                     sc.ExecuteCommand(201);
                 }
